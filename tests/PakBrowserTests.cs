@@ -61,7 +61,7 @@ namespace PakBrowser.Tests
 
 		// A pak whose header names the given magic, version and index length, with the index deflated
 		// right after the 16-byte header.
-		static string WritePak(string magic, byte version, int indexLength, byte[] index)
+		static string WritePak(string folder, string magic, byte version, int indexLength, byte[] index)
 		{
 			var deflated = new MemoryStream();
 			var dos = new DeflaterOutputStream(deflated);
@@ -75,7 +75,7 @@ namespace PakBrowser.Tests
 			bw.Write(indexLength);
 			bw.Write((int)deflated.Length);
 			bw.Write(deflated.ToArray());
-			string path = Path.Combine(NewTempFolder(), "test.pak");
+			string path = Path.Combine(folder, magic + version + "-" + indexLength + ".pak");
 			File.WriteAllBytes(path, file.ToArray());
 			return path;
 		}
@@ -96,14 +96,16 @@ namespace PakBrowser.Tests
 		public void BrokenPaksAreRefused()
 		{
 			byte[] index = Index("x", 16, 1000);
-			Assert.Equal("File was not a valid pak file", Assert.Throws<InvalidDataException>(() => new Pak(WritePak("ZIP", 1, index.Length, index))).Message);
-			Assert.Equal("Unknown file version", Assert.Throws<InvalidDataException>(() => new Pak(WritePak("PAK", 2, index.Length, index))).Message);
-			Assert.Equal("Invalid index length", Assert.Throws<InvalidDataException>(() => new Pak(WritePak("PAK", 1, 3, index))).Message);
-			Assert.Equal("Index data is truncated", Assert.Throws<InvalidDataException>(() => new Pak(WritePak("PAK", 1, index.Length + 1, index))).Message);
+			string folder = NewTempFolder();
+			Assert.Equal("File was not a valid pak file", Assert.Throws<InvalidDataException>(() => new Pak(WritePak(folder, "ZIP", 1, index.Length, index))).Message);
+			Assert.Equal("Unknown file version", Assert.Throws<InvalidDataException>(() => new Pak(WritePak(folder, "PAK", 2, index.Length, index))).Message);
+			Assert.Equal("Invalid index length", Assert.Throws<InvalidDataException>(() => new Pak(WritePak(folder, "PAK", 1, 3, index))).Message);
+			Assert.Equal("Index data is truncated", Assert.Throws<InvalidDataException>(() => new Pak(WritePak(folder, "PAK", 1, index.Length + 1, index))).Message);
 
-			Pak pak = new Pak(WritePak("PAK", 1, index.Length, index));
+			Pak pak = new Pak(WritePak(folder, "PAK", 1, index.Length, index));
 			Assert.Equal("File entry lies outside the pak file", Assert.Throws<InvalidDataException>(() => pak.GetFileData(0)).Message);
 			pak.Dispose();
+			Directory.Delete(folder, true);
 		}
 	}
 }
