@@ -26,14 +26,23 @@ namespace PakBrowser
 			FileStream pakFile = File.OpenRead(filepath);
 			BinaryReader br = new BinaryReader(pakFile, Encoding.Default);
 			if(new string(br.ReadChars(3)) != "PAK")
+			{
+				br.Close();
 				throw new InvalidDataException("File was not a valid pak file");
+			}
 			if(br.ReadByte() != 1)
+			{
+				br.Close();
 				throw new InvalidDataException("Unknown file version");
+			}
 			uint offset = br.ReadUInt32();
 			int indexLength = br.ReadInt32();
 			// The inflated index holds at least the four-byte file count.
 			if(indexLength < 4)
+			{
+				br.Close();
 				throw new InvalidDataException("Invalid index length");
+			}
 			byte[] deflatedData = new byte[indexLength];
 			br.BaseStream.Position = offset;
 			InflaterInputStream iis = new InflaterInputStream(pakFile);
