@@ -117,7 +117,7 @@ namespace PakBrowser
 			System.IO.Directory.SetCurrentDirectory(inpath);
 			var files = System.IO.Directory.GetFiles(inpath, "*", System.IO.SearchOption.AllDirectories);
 			for(int i = 0; i < files.Length; i++)
-				files[i] = files[i].Substring(inpath.Length + 1).ToLower();
+				files[i] = files[i].Substring(inpath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1).ToLower();
 			MemoryStream memData = new MemoryStream();
 			DeflaterOutputStream dos = new DeflaterOutputStream(memData);
 			BinaryWriter bw2 = new BinaryWriter(dos, Encoding.Default);
