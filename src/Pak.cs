@@ -106,45 +106,51 @@ namespace PakBrowser
 		{
 			FileStream pakFile = File.Create(outpath);
 			BinaryWriter bw = new BinaryWriter(pakFile, Encoding.Default);
-			bw.Write("PAK".ToCharArray());
-			bw.Write((byte)0x01); //version
-			// Header is 16 bytes: "PAK", version, then index offset, inflated index length and
-			// deflated length, patched at position 4 once known.
-			bw.Write(0); //dummy index offset to be replaced later
-			bw.Write(0);
-			bw.Write(0);
-			// ReadAllBytes below gets relative paths, which resolve against inpath.
-			System.IO.Directory.SetCurrentDirectory(inpath);
-			var files = System.IO.Directory.GetFiles(inpath, "*", System.IO.SearchOption.AllDirectories);
-			for(int i = 0; i < files.Length; i++)
-				files[i] = files[i].Substring(inpath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1).ToLower();
-			MemoryStream memData = new MemoryStream();
-			DeflaterOutputStream dos = new DeflaterOutputStream(memData);
-			BinaryWriter bw2 = new BinaryWriter(dos, Encoding.Default);
-			bw2.Write(files.Length);
-			int indexLength = 4;
-			foreach(string file in files)
+			try
 			{
-				bw2.Write(file.Length);
-				bw2.Write(file.ToLower().ToCharArray());
-				bw2.Write((int)pakFile.Position);
-				bw.Write(File.ReadAllBytes(file));
-				bw2.Write((int)pakFile.Position);
-				// Counts inflated bytes, not compressed ones: name plus 12 per entry, so "a.txt"
-				// adds 17, giving 21 for one file.
-				indexLength += file.Length + 12;
+				bw.Write("PAK".ToCharArray());
+				bw.Write((byte)0x01); //version
+				// Header is 16 bytes: "PAK", version, then index offset, inflated index length and
+				// deflated length, patched at position 4 once known.
+				bw.Write(0); //dummy index offset to be replaced later
+				bw.Write(0);
+				bw.Write(0);
+				// ReadAllBytes below gets relative paths, which resolve against inpath.
+				System.IO.Directory.SetCurrentDirectory(inpath);
+				var files = System.IO.Directory.GetFiles(inpath, "*", System.IO.SearchOption.AllDirectories);
+				for(int i = 0; i < files.Length; i++)
+					files[i] = files[i].Substring(inpath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1).ToLower();
+				MemoryStream memData = new MemoryStream();
+				DeflaterOutputStream dos = new DeflaterOutputStream(memData);
+				BinaryWriter bw2 = new BinaryWriter(dos, Encoding.Default);
+				bw2.Write(files.Length);
+				int indexLength = 4;
+				foreach(string file in files)
+				{
+					bw2.Write(file.Length);
+					bw2.Write(file.ToLower().ToCharArray());
+					bw2.Write((int)pakFile.Position);
+					bw.Write(File.ReadAllBytes(file));
+					bw2.Write((int)pakFile.Position);
+					// Counts inflated bytes, not compressed ones: name plus 12 per entry, so "a.txt"
+					// adds 17, giving 21 for one file.
+					indexLength += file.Length + 12;
+				}
+				// Flushes pending deflated bytes into memData before its length is used.
+				dos.Finish();
+				int offset = (int)pakFile.Position;
+				bw.Write(memData.GetBuffer(), 0, (int)memData.Length);
+				int deflatedLength = (int)memData.Length;
+				pakFile.Position = 4;
+				bw.Write(offset);
+				bw.Write(indexLength);
+				bw.Write(deflatedLength);
+				bw2.Close();
 			}
-			// Flushes pending deflated bytes into memData before its length is used.
-			dos.Finish();
-			int offset = (int)pakFile.Position;
-			bw.Write(memData.GetBuffer(), 0, (int)memData.Length);
-			int deflatedLength = (int)memData.Length;
-			pakFile.Position = 4;
-			bw.Write(offset);
-			bw.Write(indexLength);
-			bw.Write(deflatedLength);
-			bw2.Close();
-			bw.Close();
+			finally
+			{
+				bw.Close();
+			}
 		}
 	}
 }
