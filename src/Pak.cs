@@ -43,12 +43,12 @@ namespace PakBrowser
 				br.Close();
 				throw new InvalidDataException("Invalid index length");
 			}
-			byte[] deflatedData = new byte[indexLength];
+			byte[] indexData = new byte[indexLength];
 			br.BaseStream.Position = offset;
 			InflaterInputStream iis = new InflaterInputStream(pakFile);
-			for(int i = 0; i < deflatedData.Length;)
+			for(int i = 0; i < indexData.Length;)
 			{
-				int read = iis.Read(deflatedData, i, deflatedData.Length - i);
+				int read = iis.Read(indexData, i, indexData.Length - i);
 				if(read <= 0)
 				{
 					iis.Close();
@@ -59,7 +59,7 @@ namespace PakBrowser
 			}
 			iis.Close();
 			br.Close();
-			MemoryStream ms = new MemoryStream(deflatedData);
+			MemoryStream ms = new MemoryStream(indexData);
 			BinaryReader br2 = new BinaryReader(ms, Encoding.Default);
 			int fileCount = br2.ReadInt32();
 			// Every entry takes at least 12 bytes, so this bounds the array before allocating it.
