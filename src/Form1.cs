@@ -182,8 +182,7 @@ namespace PakBrowser
 			folderBrowserDialog1.Description = "Choose folder to unpack to";
 			if( folderBrowserDialog1.ShowDialog() != System.Windows.Forms.DialogResult.OK )
 				return;
-			var selected = lbFiles.SelectedIndices;
-			foreach( int i in selected )
+			foreach( int i in lbFiles.SelectedIndices )
 			{
 				string target = GetExtractPath( folderBrowserDialog1.SelectedPath, pak.fileInfo[i].name );
 				// Entries that resolve outside the chosen folder are skipped without notice.
