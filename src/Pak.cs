@@ -25,40 +25,33 @@ namespace PakBrowser
 		{
 			FileStream pakFile = File.OpenRead(filepath);
 			BinaryReader br = new BinaryReader(pakFile, Encoding.Default);
-			if(new string(br.ReadChars(3)) != "PAK")
+			byte[] indexData;
+			try
 			{
-				br.Close();
-				throw new InvalidDataException("File was not a valid pak file");
-			}
-			if(br.ReadByte() != 1)
-			{
-				br.Close();
-				throw new InvalidDataException("Unknown file version");
-			}
-			uint offset = br.ReadUInt32();
-			int indexLength = br.ReadInt32();
-			// The inflated index holds at least the four-byte file count.
-			if(indexLength < 4)
-			{
-				br.Close();
-				throw new InvalidDataException("Invalid index length");
-			}
-			byte[] indexData = new byte[indexLength];
-			br.BaseStream.Position = offset;
-			InflaterInputStream iis = new InflaterInputStream(pakFile);
-			for(int i = 0; i < indexData.Length;)
-			{
-				int read = iis.Read(indexData, i, indexData.Length - i);
-				if(read <= 0)
+				if(new string(br.ReadChars(3)) != "PAK")
+					throw new InvalidDataException("File was not a valid pak file");
+				if(br.ReadByte() != 1)
+					throw new InvalidDataException("Unknown file version");
+				uint offset = br.ReadUInt32();
+				int indexLength = br.ReadInt32();
+				// The inflated index holds at least the four-byte file count.
+				if(indexLength < 4)
+					throw new InvalidDataException("Invalid index length");
+				indexData = new byte[indexLength];
+				br.BaseStream.Position = offset;
+				InflaterInputStream iis = new InflaterInputStream(pakFile);
+				for(int i = 0; i < indexData.Length;)
 				{
-					iis.Close();
-					br.Close();
-					throw new InvalidDataException("Index data is truncated");
+					int read = iis.Read(indexData, i, indexData.Length - i);
+					if(read <= 0)
+						throw new InvalidDataException("Index data is truncated");
+					i += read;
 				}
-				i += read;
 			}
-			iis.Close();
-			br.Close();
+			finally
+			{
+				br.Close();
+			}
 			MemoryStream ms = new MemoryStream(indexData);
 			BinaryReader br2 = new BinaryReader(ms, Encoding.Default);
 			int fileCount = br2.ReadInt32();
